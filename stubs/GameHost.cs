@@ -94,7 +94,7 @@ public static class DataLoader
             string folder = ModManager.Folder(file.Substring(12, end - 12));
             if (folder == null || !File.Exists(Path.Combine(folder, file.Substring(end + 2)))) return null;
         }
-        string name = q < 0 ? Path.GetFileNameWithoutExtension(file) : _uri.Substring(q + 1);
+        string name = q < 0 ? Path.GetFileNameWithoutExtension(file.Substring(file.LastIndexOf(':') + 1)) : _uri.Substring(q + 1);
         UnityEngine.Object asset = typeof(T) == typeof(GameObject) ? Placeholder(name) : (UnityEngine.Object)Activator.CreateInstance(typeof(T), true);
         asset.name = name;
         return (T)(assets[_uri] = asset);
