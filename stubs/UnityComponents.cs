@@ -55,7 +55,6 @@ namespace UnityEngine
         public void SetColor(string propertyName, Color value) => values[propertyName] = value;
         public void SetVector(string propertyName, Vector4 value) => values[propertyName] = value;
         public Color GetColor(string propertyName) => values.TryGetValue(propertyName, out object v) && v is Color c ? c : default;
-        public Vector4 GetVector(string propertyName) => values.TryGetValue(propertyName, out object v) && v is Vector4 c ? c : default;
     }
 
     public class MaterialPropertyBlock

@@ -10,7 +10,6 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => default;
-        public override string ToString() => $"({x.ToString("F3", CultureInfo.InvariantCulture)}, {y.ToString("F3", CultureInfo.InvariantCulture)})";
     }
 
     public struct Vector3
@@ -43,7 +42,6 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
     }
 
     public struct Quaternion
