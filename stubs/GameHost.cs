@@ -195,7 +195,7 @@ public static class Utils
 
 public static class NGUITools
 {
-    public static T AddMissingComponent<T>(GameObject go) where T : Component, new() => go.GetComponent<T>() ?? go.AddComponent<T>();
+    public static T AddMissingComponent<T>(GameObject go) where T : Component, new() => go.GetOrAddComponent<T>();
 }
 
 public static class GameObjectExtensions

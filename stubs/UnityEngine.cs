@@ -252,14 +252,15 @@ namespace UnityEngine
         // a pair of enabled colliders, one with a Rigidbody, whose world boxes overlap
         static void Physics()
         {
-            var colliders = Active().SelectMany(g => g.components.OfType<Collider>()).Where(c => c.enabled).ToList();
+            var colliders = Active().SelectMany(g => g.components.OfType<Collider>()).Where(c => c.enabled)
+                .Select(c => (collider: c, box: c.bounds, body: c.GetComponent<Rigidbody>() != null)).ToList();
             var now = new HashSet<(Collider, Collider)>();
             for (int i = 0; i < colliders.Count; i++)
                 for (int j = i + 1; j < colliders.Count; j++)
                 {
-                    Collider a = colliders[i], b = colliders[j];
-                    if ((a.GetComponent<Rigidbody>() != null || b.GetComponent<Rigidbody>() != null) && a.bounds.Intersects(b.bounds))
-                        now.Add((a, b));
+                    var (a, b) = (colliders[i], colliders[j]);
+                    if ((a.body || b.body) && a.box.Intersects(b.box))
+                        now.Add((a.collider, b.collider));
                 }
             foreach (var pair in now)
             {
@@ -273,10 +274,9 @@ namespace UnityEngine
 
         static void Both((Collider a, Collider b) pair, string message)
         {
-            foreach (MonoBehaviour m in pair.a.gameObject.components.OfType<MonoBehaviour>().ToList())
-                Send(m, message, new Collision(pair.b));
-            foreach (MonoBehaviour m in pair.b.gameObject.components.OfType<MonoBehaviour>().ToList())
-                Send(m, message, new Collision(pair.a));
+            foreach (var (self, other) in new[] { (pair.a, pair.b), (pair.b, pair.a) })
+                foreach (MonoBehaviour m in self.gameObject.components.OfType<MonoBehaviour>().ToList())
+                    Send(m, message, new Collision(other));
         }
 
         internal static void Send(Component target, string message, params object[] args)
