@@ -173,7 +173,7 @@ namespace Harmony
     [HarmonyPatch(typeof(BlockEntityData))]
     [HarmonyPatch("SetMaterialColor")]
     [HarmonyPatch(new Type[] { typeof(string), typeof(Color) })]
-    public class SetTintColor2
+    public class SetMaterialColor
     {
         public static bool Prefix(BlockEntityData __instance, string name, Color value)
         {
