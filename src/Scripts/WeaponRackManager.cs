@@ -68,7 +68,7 @@ public class WeaponRackManager : MonoBehaviour
             // Create the new empty slot
             ItemValue itemValue = _curItem.itemValue;
 
-            Vector2 vector = ModUtils.GetPosition(itemValue);
+            Vector2 rackPosition = ModUtils.GetPosition(itemValue);
 
             GameObject _newSlot = ModUtils.InstantiateModel(itemValue);
             Transform meshCollider = _newSlot.transform.Find("MeshCollider");
@@ -77,7 +77,7 @@ public class WeaponRackManager : MonoBehaviour
             meshCollider.gameObject.layer = LayerMask.NameToLayer("Default");
 
             _newSlot.transform.parent = transform;
-            _newSlot.transform.localPosition = new Vector3(vector.x, vector.y, -0.4f) + ModUtils.GetMeshOffset(itemValue.ItemClass);
+            _newSlot.transform.localPosition = new Vector3(rackPosition.x, rackPosition.y, -0.4f) + ModUtils.GetMeshOffset(itemValue.ItemClass);
             _newSlot.transform.localRotation = ModUtils.GetMeshRotation(itemValue.ItemClass) * Quaternion.Euler(ModUtils.GetOrientation(itemValue));
 
             string s_Color = "255,255,255";
@@ -103,8 +103,8 @@ public class WeaponRackManager : MonoBehaviour
                 s_Color = itemValue.GetPropertyOverride(Block.PropTintColor, s_Color);
             }
 
-            Vector3 vector1 = Block.StringToVector3(s_Color);
-            Color v_Color = new Color(vector1.x, vector1.y, vector1.z, 1f);
+            Vector3 tintVector = Block.StringToVector3(s_Color);
+            Color v_Color = new Color(tintVector.x, tintVector.y, tintVector.z, 1f);
 
             Renderer[] renderers = _newSlot.GetComponentsInChildren<Renderer>();
             for (int j = 0; j < renderers.Length; j++)

@@ -56,7 +56,7 @@ namespace Harmony
         }
     }
 
-    // This child mod events are a bit plomious (because of the game code)
+    // This child mod events are a bit finicky (because of the game code)
     // Our mod uses it's own seed to run child mods 
     // The native game uses the seed 0 for inventory items (which are handled differently in WeaponRacks)
     // We override the transform root in the params so the game doesn't consider the transforms that the children are attempting to adjust
@@ -118,8 +118,8 @@ namespace Harmony
                     // just load these only if the mods found them, doesn't need to be prelinked until this point and it's a later usage
                     __instance.goToInstantiate = DataLoader.LoadAsset<GameObject>(_params.ItemValue.GetPropertyOverride(__instance.itemPropertyName, ""));
                 }
-                string name2 = string.Format("tempMod_" + __instance.goToInstantiate.name, Array.Empty<object>());
-                Transform transform = GameUtils.FindDeepChild(parent, name2);
+                string tempModName = string.Format("tempMod_" + __instance.goToInstantiate.name, Array.Empty<object>());
+                Transform transform = GameUtils.FindDeepChild(parent, tempModName);
                 if (transform == null)
                 {
                     GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(__instance.goToInstantiate);
@@ -128,7 +128,7 @@ namespace Harmony
                         return false;
                     }
                     transform = gameObject.transform;
-                    gameObject.name = name2;
+                    gameObject.name = tempModName;
                     Utils.SetLayerRecursively(gameObject, parent.gameObject.layer, Utils.ExcludeLayerZoom);
                     transform.parent = parent;
                     transform.localPosition = __instance.local_offset;
