@@ -24,9 +24,9 @@ public class WeaponRackManager : MonoBehaviour
         if (rackBoundsTransform == null)
         {
             rackBoundsTransform = UnityEngine.Object.Instantiate<GameObject>(ModUtils.RackBounds).transform;
-            rackBoundsTransform.transform.parent = transform;
-            rackBoundsTransform.transform.SetLocalPositionAndRotation(Vector3.zero, Quaternion.identity);
-            rackBoundsTransform.transform.name = "RackBounds";
+            rackBoundsTransform.parent = transform;
+            rackBoundsTransform.SetLocalPositionAndRotation(Vector3.zero, Quaternion.identity);
+            rackBoundsTransform.name = "RackBounds";
         }
 
         foreach (Transform child in transform.Find("RackBounds"))

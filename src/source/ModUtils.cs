@@ -198,7 +198,7 @@ public static class ModUtils
         {
             var collider = new GameObject("MeshCollider");
             collider.tag = "Untagged";
-            collider.gameObject.layer = LayerMask.NameToLayer("Ignore Raycast");
+            collider.layer = LayerMask.NameToLayer("Ignore Raycast");
 
             // Check if non-convex collider is available
             NonConvexColliderAsset nonConvexCollider;
